@@ -65,7 +65,7 @@ namespace Beltelio.App {
       string token = null;
       // A missing or unreadable token is treated as null, and the offer request still goes ahead.
       try { token = new DpapiStore(null).Load(); } catch (Exception) { token = null; }
-      BillingApi api = new BillingApi("https://billing.example", deviceId, AppSettings.AppTag, 3000);
+      BillingApi api = new BillingApi(AppSettings.ApiUrl, deviceId, AppSettings.AppTag, 3000);
       RetentionOffer offer = api.GetRetentionOffer(token, "legacy", "1.4.136");
       // A null offer is logged as server_error; an unavailable one uses the server's own Reason.
       if (offer == null || !offer.Available) {
@@ -83,7 +83,7 @@ namespace Beltelio.App {
       string email = null;
       try { email = AppSettings.AccountEmail; } catch (Exception) { }
       bool emailStepRequired = PaymentForm.EmailStepRequired(false, true, email, false);
-      AuthApi authApi = new AuthApi("https://billing.example", deviceId, AppSettings.AppTag, 9000);
+      AuthApi authApi = new AuthApi(AppSettings.ApiUrl, deviceId, AppSettings.AppTag, 9000);
       using (RetentionForm form = new RetentionForm(offer, api, token, TrackCampaign, authApi, emailStepRequired)) {
         form.ShowDialog();
         // Closing the form without accepting counts as continuing the uninstall.
@@ -107,7 +107,7 @@ namespace Beltelio.App {
         // If the setting can't be read, telemetry defaults to enabled.
         try { enabled = AppSettings.TelemetryEnabled; } catch (Exception) { enabled = true; }
         if (!enabled) return;
-        _telemetry = new TelemetryClient("https://billing.example", deviceId, AppSettings.AppTag) { Enabled = true };
+        _telemetry = new TelemetryClient(AppSettings.ApiUrl, deviceId, AppSettings.AppTag) { Enabled = true };
         string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Beltelio", "diagnostics", "legacy");
         string token = null;
         try { token = new DpapiStore(null).Load(); } catch (Exception) { token = null; }
