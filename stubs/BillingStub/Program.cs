@@ -44,7 +44,19 @@ namespace BillingStub
                     HttpListenerContext context;
                     try { context = listener.GetContext(); }
                     catch (Exception) { return; }
-                    Answer(context, offerFile, recordsFolder);
+                    // A request that fails, such as one for a missing offer file, gets 500 and
+                    // leaves the stand-in serving.
+                    try { Answer(context, offerFile, recordsFolder); }
+                    catch (Exception e)
+                    {
+                        Console.Error.WriteLine("failed: " + e.Message);
+                        try
+                        {
+                            context.Response.StatusCode = 500;
+                            context.Response.Close();
+                        }
+                        catch (Exception) { }
+                    }
                 }
             }) { IsBackground = true }.Start();
             return listener;
