@@ -156,9 +156,8 @@ namespace Beltelio.Core
                 return Describe(TunnelBlockReason.NoAdminRights);
             if (!env.Tun.Exists || !env.Wintun.Exists)
                 return Describe(TunnelBlockReason.MissingFiles);
-            // Both tests are written as comparisons with false. If these values are nullable, an
-            // unknown OS still counts as Windows 7, while an unknown DllSearchFlags does not
-            // block.
+            // Both values are nullable and compared with false, so an unknown OS still counts as
+            // Windows 7, while an unknown DllSearchFlags does not block.
             if (env.IsWindows7 != false && env.DllSearchFlags == false)
                 return Describe(TunnelBlockReason.NoDllSearchUpdate, env.OsArch);
             // A remembered DriverInstallFailed overrides an installed driver, so the SHA-2
@@ -284,12 +283,11 @@ namespace Beltelio.Core
                 case TunnelBlockReason.NoSha2Update:
                     // The link depends on osArch. UpdateLinkForPress returns this stored link on
                     // the first press when the diagnosis is passed back to it.
-                    string qHotfix = TunnelCapability.Sha2UpdateUrlFor(osArch);
                     return new TunnelDiagnosis(reason, false,
                         "Не хватает обновления Windows KB4474419",
                         "На этом компьютере Windows 7 без обновления безопасности KB4474419. Без него Windows не признаёт подписи современных сетевых адаптеров и не даёт установить наш. Установить это обновление за вас Beltelio не может: его выпускает Microsoft и ставит сама Windows.",
                         "Нажмите «Скачать обновление Windows» — файл для вашей системы скачается сразу, запустите его и перезагрузите компьютер. Если браузер здесь не открывается, нажмите «Скопировать ссылку на обновление» и откройте её на другом устройстве. Если обновление не ставится, сначала поставьте подготовительное KB4490628 (адрес дадим той же кнопкой после отказа) и перезагрузитесь. После установки вернитесь сюда и нажмите «Проверить ещё раз». Пока обновления нет, VPN работает в режиме «Только браузер» — он полноценно защищает браузеры.",
-                        TunnelFixKind.WindowsUpdate, qHotfix,
+                        TunnelFixKind.WindowsUpdate, Sha2UpdateUrlFor(osArch),
                         "Windows не принимает подпись сетевого адаптера", null, null, null, null);
 
                 // Uses the WindowsUpdatePanel fix kind rather than WindowsUpdate, so

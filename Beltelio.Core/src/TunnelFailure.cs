@@ -30,12 +30,12 @@ namespace Beltelio.Core
 
             // Marks a failure during adapter or driver creation; only then are the signature,
             // prompt and access checks consulted.
-            bool cannot = Contains(lower, "create adapter") ||
-                          Contains(lower, "creating adapter") ||
-                          Contains(lower, "creating interface") ||
-                          Contains(lower, "create tun") ||
-                          Contains(lower, "open tun") ||
-                          Contains(lower, "installing driver");
+            bool driverPhase = Contains(lower, "create adapter") ||
+                               Contains(lower, "creating adapter") ||
+                               Contains(lower, "creating interface") ||
+                               Contains(lower, "create tun") ||
+                               Contains(lower, "open tun") ||
+                               Contains(lower, "installing driver");
 
             if (Contains(lower, "unable to load library") ||
                 Contains(lower, "unable to load dll") ||
@@ -63,7 +63,6 @@ namespace Beltelio.Core
                 Contains(lower, "уже существует"))
                 return TunnelBlockReason.AdapterBusy;
 
-            bool driverPhase = cannot;
             if (driverPhase && LooksLikeSignatureRefusal(lower))
                 return TunnelBlockReason.NoSha2Update;
             if (driverPhase && LooksLikePromptDeclined(lower))
